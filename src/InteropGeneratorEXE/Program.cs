@@ -499,7 +499,7 @@ namespace OldInteropGenerator
         public static void Main(string[] args)
         {           
             string tmpPath = System.IO.Path.GetTempPath();
-            string inputPath = tmpPath + "\\interoptemp\\parameters.xml";
+            string inputPath = Path.Combine(tmpPath, "interoptemp", "parameters.xml");
 
             constructorParam constructorParam = new constructorParam();
             generateInvokeParam generateInvokeParam = new generateInvokeParam();
