@@ -457,7 +457,7 @@ namespace OldInteropGenerator
 
 
 
-        private static void ParseXML(string xmlFilePath,
+        private static bool ParseXML(string xmlFilePath,
                                                     ref constructorParam constructorParamRef, 
                                                     ref generateInvokeParam generateInvokeParamRef,
                                                     ref viInformation[] viInformaionArrayRef, 
@@ -491,8 +491,9 @@ namespace OldInteropGenerator
             catch (Exception)
             {
                 Console.WriteLine("Loading the XML, containing the parameters to GenAsseembly call, failed");
-                return;
+                return false;
             }
+            return true;
         }
 
 
@@ -506,7 +507,8 @@ namespace OldInteropGenerator
             viInformation[] viInformationArray = null;           
             lvClassInformation[] lvClassInformationArray = null;
 
-            ParseXML(inputPath, ref constructorParam, ref generateInvokeParam, ref viInformationArray, ref lvClassInformationArray);
+            if (!ParseXML(inputPath, ref constructorParam, ref generateInvokeParam, ref viInformationArray, ref lvClassInformationArray))
+                return;
             GenAssembly genAssembly = new GenAssembly(constructorParam.outPath, constructorParam.assemblyName,
             constructorParam.spaceName, constructorParam.className, constructorParam.signFilePath, constructorParam.backwardCompatibility);
         

@@ -87,15 +87,20 @@ namespace InteropGeneratorEXE.Tests
                 "}"), generated);
         }
 
-        [Fact]
-        public void Reports_a_missing_parameters_file()
+        // A file that can't be loaded is reported, and nothing is generated from what was read before the fault.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Reports_parameters_that_cannot_be_loaded_and_generates_nothing(bool unparsableValue)
         {
+            if (unparsableValue)
+                File.WriteAllText(Path.Combine(folder, "interoptemp", "parameters.xml"), Example().Replace("<Dimsize>2</Dimsize>", "<Dimsize>two</Dimsize>"));
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                Record.Exception(() => Program.Main(new string[0]));
+                Program.Main(new string[0]);
             }
             finally
             {
@@ -103,6 +108,7 @@ namespace InteropGeneratorEXE.Tests
             }
 
             Assert.Contains("Loading the XML, containing the parameters to GenAsseembly call, failed", output.ToString());
+            Assert.False(Directory.Exists(Path.Combine(folder, "out")));
         }
 
         [Fact]
