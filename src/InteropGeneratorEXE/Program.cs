@@ -348,8 +348,8 @@ namespace OldInteropGenerator
                             rowNum = int.Parse(ele.Element(xmlns + "Dimsize").Value);
                             lv.IsProtected = new bool[rowNum];
                             int count = 0;
-                            foreach (XElement direcEle in ele.Descendants(xmlns + "Val"))
-                                lv.IsProtected[count++] = (int.Parse(direcEle.Value.ToString()) == 0) ? false : true;                          
+                            foreach (XElement isProtectedEle in ele.Descendants(xmlns + "Val"))
+                                lv.IsProtected[count++] = (int.Parse(isProtectedEle.Value.ToString()) == 0) ? false : true;                          
                             break;
                         case "documentation":
                             lv.documentation = GetElementStringArrayValue(ele);
@@ -460,7 +460,7 @@ namespace OldInteropGenerator
         private static bool ParseXML(string xmlFilePath,
                                                     ref constructorParam constructorParamRef, 
                                                     ref generateInvokeParam generateInvokeParamRef,
-                                                    ref viInformation[] viInformaionArrayRef, 
+                                                    ref viInformation[] viInformationArrayRef, 
                                                     ref lvClassInformation[] lvClassInformationArrayRef)
         {
             try
@@ -482,7 +482,7 @@ namespace OldInteropGenerator
                                     ref generateInvokeParamRef);
                             break;
                         case "Array":
-                            Arrays(elem, ref viInformaionArrayRef, ref lvClassInformationArrayRef);
+                            Arrays(elem, ref viInformationArrayRef, ref lvClassInformationArrayRef);
                             break;
                         default: break;
                     }
