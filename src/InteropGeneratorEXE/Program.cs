@@ -72,7 +72,7 @@ namespace OldInteropGenerator
         // <param name="node">"Val" type XElement instance</param>
         private static string GetElementStringValue(XElement node)
         {
-            return node.Element(xmlns + "Val").Value.ToString();
+            return node.Element(xmlns + "Val").Value;
         }
 
         // <summary>
@@ -110,7 +110,7 @@ namespace OldInteropGenerator
         {
             tempList.Clear();
             foreach (XElement ele in node.Descendants(xmlns + "Val"))
-                tempList.Add(ele.Value.ToString());
+                tempList.Add(ele.Value);
             return (string[])tempList.ToArray(typeof(string));
         }
 
@@ -138,7 +138,7 @@ namespace OldInteropGenerator
             // Now store the string in the 2D array
             foreach (XElement ele in node.Descendants(xmlns + "Val"))
             {
-                stringArray2D[count / dimSize2, count % dimSize2] = ele.Value.ToString();
+                stringArray2D[count / dimSize2, count % dimSize2] = ele.Value;
                 count++;
             }
             return stringArray2D;
@@ -154,7 +154,7 @@ namespace OldInteropGenerator
                 eleName = ele.Element(xmlns + "Name");
                 if (eleName != null)                   
                 {
-                    switch (eleName.Value.ToString())
+                    switch (eleName.Value)
                     {
                         case "outPath":
                             constructorParamRef.outPath = GetElementStringValue(ele);
@@ -190,7 +190,7 @@ namespace OldInteropGenerator
                 eleName = ele.Element(xmlns + "Name");
                 if (eleName != null)
                 {
-                    switch (eleName.Value.ToString())
+                    switch (eleName.Value)
                     {
                         case "lvVersion":
                             generateInvokeParamRef.lvVersion = GetElementStringValue(ele);
@@ -230,7 +230,7 @@ namespace OldInteropGenerator
                 eleName = ele.Element(xmlns + "Name");
                 if (eleName != null)
                 {
-                    switch (eleName.Value.ToString())
+                    switch (eleName.Value)
                     {
                         case "libraryName":
                             vi.libraryName = GetElementStringValue(ele);
@@ -244,7 +244,7 @@ namespace OldInteropGenerator
                         case "direction":
                             tempDirectionList.Clear();
                             foreach (XElement direcEle in ele.Descendants(xmlns + "Val"))
-                                tempDirectionList.Add((ExportParameterDirection)Enum.Parse(typeof(ExportParameterDirection), direcEle.Value.ToString()));
+                                tempDirectionList.Add((ExportParameterDirection)Enum.Parse(typeof(ExportParameterDirection), direcEle.Value));
                             vi.directionArray = (ExportParameterDirection[])tempDirectionList.ToArray(typeof(ExportParameterDirection));                           
                             break;
                         case "inputIndex":
@@ -282,7 +282,7 @@ namespace OldInteropGenerator
                 eleName = ele.Element(xmlns + "Name");
                 if (eleName != null)
                 {
-                    switch (eleName.Value.ToString())
+                    switch (eleName.Value)
                     {
                         case "lvClassName":
                             lv.lvClassName = GetElementStringValue(ele);
@@ -349,7 +349,7 @@ namespace OldInteropGenerator
                             lv.IsProtected = new bool[rowNum];
                             int count = 0;
                             foreach (XElement isProtectedEle in ele.Descendants(xmlns + "Val"))
-                                lv.IsProtected[count++] = (int.Parse(isProtectedEle.Value.ToString()) == 0) ? false : true;                          
+                                lv.IsProtected[count++] = (int.Parse(isProtectedEle.Value) == 0) ? false : true;                          
                             break;
                         case "documentation":
                             lv.documentation = GetElementStringArrayValue(ele);
@@ -358,14 +358,14 @@ namespace OldInteropGenerator
                     }
                     // done with parsing XML, if for "direction","inputIndex","outputIndex"
                     // do further work
-                    switch (eleName.Value.ToString())
+                    switch (eleName.Value)
                     {
                         case "direction":
                             int count = 0; 
                             lv.direction = new ExportParameterDirection[rowNum, colNum];
                             foreach (XElement direcEle in ele.Descendants(xmlns + "Val"))
                             {
-                                lv.direction[count / colNum, count % colNum] = (ExportParameterDirection)Enum.Parse(typeof(ExportParameterDirection), direcEle.Value.ToString());                          
+                                lv.direction[count / colNum, count % colNum] = (ExportParameterDirection)Enum.Parse(typeof(ExportParameterDirection), direcEle.Value);                          
                                 count++;
                             }
                             break;
@@ -397,7 +397,7 @@ namespace OldInteropGenerator
         private static void SetVIInformationArray(XElement Array, ref viInformation[] viInformationArrayRef)
         {
             XElement dimsizeEle = Array.Element(xmlns + "Dimsize");
-            Int32 dimSize = int.Parse(dimsizeEle.Value.ToString());
+            Int32 dimSize = int.Parse(dimsizeEle.Value);
             if (dimSize == 0)
                 return;
             viInformationArrayRef = new viInformation[dimSize];
@@ -409,7 +409,7 @@ namespace OldInteropGenerator
         private static void SetLVCLassInformationArray(XElement Array, ref lvClassInformation[] lvClassInformationArrayRef)
         {
             XElement dimsizeEle = Array.Element(xmlns + "Dimsize");
-            Int32 dimSize = int.Parse(dimsizeEle.Value.ToString());
+            Int32 dimSize = int.Parse(dimsizeEle.Value);
             if (dimSize == 0)
                 return;
             lvClassInformationArrayRef = new lvClassInformation[dimSize];
@@ -425,7 +425,7 @@ namespace OldInteropGenerator
         {
             // Get the cluster name first
             XElement clusterName = cluster.Element(xmlns + "Name");
-            switch (clusterName.Value.ToString())
+            switch (clusterName.Value)
             {
                 case "GenAssemblyConstructor":
                     GenAssemblyConstructor (cluster, ref constructorParamRef);
@@ -443,7 +443,7 @@ namespace OldInteropGenerator
         { 
             // Get the array name first
             XElement arrayName = Array.Element(xmlns + "Name");
-            switch (arrayName.Value.ToString())
+            switch (arrayName.Value)
             {
                 case "SetVIInformationArray":
                     SetVIInformationArray (Array, ref viInformationArrayRef);
@@ -474,7 +474,7 @@ namespace OldInteropGenerator
                 // go to each Element
                 foreach (XElement elem in root.Elements())
                 {
-                        switch (elem.Name.LocalName.ToString())
+                        switch (elem.Name.LocalName)
                     {
                         case "Cluster":
                             Cluster(elem, 
@@ -499,7 +499,7 @@ namespace OldInteropGenerator
 
         public static void Main(string[] args)
         {           
-            string tmpPath = System.IO.Path.GetTempPath();
+            string tmpPath = Path.GetTempPath();
             string inputPath = Path.Combine(tmpPath, "interoptemp", "parameters.xml");
 
             constructorParam constructorParam = new constructorParam();
